@@ -430,9 +430,9 @@ namespace BelneDex
         private static int tab;     // 0 = GAME settings, 1 = ENEMIES
         private static int row;     // settings row under the cursor, 0 = the tabs
 
-        private static string Title(string t) { return "<align=center><size=130%><b>" + t + "</b></size></align>\n"; }
-        private static string Hint(string t) { return "\n<align=center><size=65%><color=" + Dim + ">" + t + "</color></size></align>"; }
-        private static string Row(string label, string value)
+        internal static string Title(string t) { return "<align=center><size=130%><b>" + t + "</b></size></align>\n"; }
+        internal static string Hint(string t) { return "\n<align=center><size=65%><color=" + Dim + ">" + t + "</color></size></align>"; }
+        internal static string Row(string label, string value)
         {
             return "<pos=4%><color=" + Dim + ">" + label + "</color><pos=52%><color=" + Bright + ">" + value + "</color>\n";
         }
@@ -515,6 +515,6 @@ namespace BelneDex
         /// <summary>
         /// For example, 75.3 s gives "1:15.3".
         /// </summary>
-        private static string Clock(float t) { return $"{(int)(t / 60f)}:{(t % 60f):00.0}"; }
+        internal static string Clock(float t) { return $"{(int)(t / 60f)}:{(t % 60f):00.0}"; }
     }
 }
