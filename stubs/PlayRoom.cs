@@ -120,6 +120,8 @@ namespace WKMapLoader
             if (go == null) { Console.WriteLine("nothing called '" + name + "'"); return; }
             var t = go.transform;
             Console.WriteLine(go.name + ": layer " + go.layer + ", at " + t.position + ", facing " + t.forward + ", up " + t.rotation * Vector3.up + (go.activeInHierarchy ? "" : ", hidden"));
+            var part = MapApi.parts.FirstOrDefault(p => p.GameObject == go);
+            if (part != null) Console.WriteLine("  tags: " + string.Join("; ", part.tags));
             Console.WriteLine("  mesh: " + (go.GetComponent<MeshFilter>()?.sharedMesh?.name ?? "none"));
             var mats = go.GetComponent<Renderer>()?.sharedMaterials ?? new Material[0];
             Console.WriteLine("  materials: " + string.Join(", ", mats.Select(m => m == null ? "none"
