@@ -427,13 +427,13 @@ namespace UnityEngine
 
         class Routine { public MonoBehaviour owner; public IEnumerator body; public float until; }
 
-        // An empty scene at time zero; loaded assets stay.
+        // An empty scene; loaded assets stay. The clock runs on, as Unity's does for the game's whole
+        // run, because the plugin keeps its timers in statics.
         public static void New()
         {
             foreach (var go in objects.Where(o => !o.asset && o.transform.parent == null).ToList()) DestroyNow(go);
             doomed.Clear();
             routines.Clear();
-            Time.time = 0f;
         }
 
         // One frame: Start, Update, coroutines, then the late work (the map's tick), then due destroys.

@@ -30,6 +30,12 @@ namespace BelneDex.Tests
             return s;
         }
 
+        // Presses the arrows of a screen (`rangeup`, `glowleft`, ...), one after the other's cooldown.
+        public static string Keys(string screen, params string[] keys)
+        {
+            return string.Concat(keys.Select(k => Run("press " + screen + k, "wait 0.55")));
+        }
+
         public static GameObject Find(string name) { return PlayRoom.Find(name); }
         public static Material Mat(string name) { return Find(name).GetComponent<Renderer>().sharedMaterial; }
     }
