@@ -30,10 +30,10 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
     public struct AsyncOperationHandle<T>
     {
-        public T Result { get; }
+        readonly T result;
         public AsyncOperationStatus Status { get; }
         public Exception OperationException { get; }
-        public AsyncOperationHandle(T result, AsyncOperationStatus status, Exception error) { Result = result; Status = status; OperationException = error; }
-        public T WaitForCompletion() { return Result; }
+        public AsyncOperationHandle(T result, AsyncOperationStatus status, Exception error) { this.result = result; Status = status; OperationException = error; }
+        public T WaitForCompletion() { return result; }
     }
 }

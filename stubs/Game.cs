@@ -51,7 +51,6 @@ public class GameEntity : MonoBehaviour { public bool dead; }
 
 public class Item
 {
-    public string itemName;
     internal readonly Dictionary<string, string> data = new Dictionary<string, string>();
     public string GetFirstDataStringByType(string type, bool create) { return data.TryGetValue(type, out string s) ? s : null; }
 }
@@ -74,7 +73,7 @@ public class HandItem_Shoot : MonoBehaviour
         if (player == null || !Magazines.TryGetValue(id, out int max)) return false;
         foreach (var old in player.GetComponents<HandItem_Shoot>()) Object.Destroy(old);
         var hand = player.gameObject.AddComponent<HandItem_Shoot>();
-        hand.item = new Item { itemName = id };
+        hand.item = new Item();
         hand.maxAmmo = max;
         hand.useAmmo = max > 0;
         if (hand.useAmmo) hand.Recharge();

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace TMPro
 {
     public class TMP_FontAsset : Object { }
-    public enum TextAlignmentOptions { Center, Left }
+    public enum TextAlignmentOptions { Center }
 
     public class TMP_Text : MonoBehaviour
     {

@@ -199,7 +199,6 @@ namespace UnityEngine
             localScale = scale;
         }
 
-        public int childCount { get { return children.Count; } }
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
     }
 
@@ -254,8 +253,8 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
     public class Collider : Component { public bool enabled = true; }
     public class BoxCollider : Collider { }
-    public enum LightType { Spot, Directional, Point }
-    public class Light : Behaviour { public LightType type; public Color color = Color.white; public float range = 10f, intensity = 1f; }
+    public enum LightType { Point }
+    public class Light : Behaviour { public LightType type; public Color color = Color.white; public float range = 10f; }
     public class Camera : Behaviour { public static Camera main { get { return null; } } }
     public class WaitForSeconds { internal readonly float seconds; public WaitForSeconds(float s) { seconds = s; } }
     public static class Debug { }
@@ -280,16 +279,13 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public static float Sin(float f) { return (float)Math.Sin(f); }
         public static float Cos(float f) { return (float)Math.Cos(f); }
-        public static float Abs(float f) { return Math.Abs(f); }
         public static float Min(float a, float b) { return Math.Min(a, b); }
         public static float Max(float a, float b) { return Math.Max(a, b); }
         public static int Min(int a, int b) { return Math.Min(a, b); }
         public static int Max(int a, int b) { return Math.Max(a, b); }
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
         public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
-        public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
-        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
         public static int RoundToInt(float f) { return (int)Math.Round(f, MidpointRounding.ToEven); }
     }
 
@@ -380,10 +376,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white { get { return new Color(1, 1, 1); } }
         public static Color black { get { return new Color(0, 0, 0); } }
-        public static Color red { get { return new Color(1, 0, 0); } }
-        public static Color green { get { return new Color(0, 1, 0); } }
-        public static Color blue { get { return new Color(0, 0, 1); } }
-        public static Color yellow { get { return new Color(1, 0.92f, 0.016f); } }
         public static bool operator ==(Color p, Color q) { return p.r == q.r && p.g == q.g && p.b == q.b && p.a == q.a; }
         public static bool operator !=(Color p, Color q) { return !(p == q); }
         public override bool Equals(object o) { return o is Color c && this == c; }
@@ -420,7 +412,7 @@ namespace UnityEngine
     public static class World
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
-        internal static readonly HashSet<string> Tags = new HashSet<string> { "Untagged", "Player", "Platform", "Respawn", "MainCamera" };
+        internal static readonly HashSet<string> Tags = new HashSet<string> { "Untagged", "Player", "Platform" };
         static readonly List<KeyValuePair<Object, float>> doomed = new List<KeyValuePair<Object, float>>();
         static readonly List<Routine> routines = new List<Routine>();
         static bool inFrame;

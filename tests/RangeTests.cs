@@ -21,7 +21,7 @@ namespace BelneDex.Tests
             foreach (var e in Enemies())
             {
                 var local = room.InverseTransformPoint(e.transform.position);
-                Assert.True(Mathf.Abs(local.x) <= 5.5f && Mathf.Abs(local.y) <= 2.5f && Mathf.Abs(local.z) <= 5.5f);
+                Assert.True(System.Math.Abs(local.x) <= 5.5f && System.Math.Abs(local.y) <= 2.5f && System.Math.Abs(local.z) <= 5.5f);
             }
 
             Assert.Contains("[title] Wave 1 cleared!", Play.Run("shoot 3", "wait 0.1"));
@@ -140,7 +140,7 @@ namespace BelneDex.Tests
             for (int i = 0; i < 50; i++)
             {
                 var p = go.transform.InverseTransformPoint(room.RandomPoint(rng));
-                Assert.True(Mathf.Abs(p.x) <= 3.5f + 1e-4f && Mathf.Abs(p.y) <= 0.5f + 1e-4f && Mathf.Abs(p.z) < 1e-4f);
+                Assert.True(System.Math.Abs(p.x) <= 3.5f + 1e-4f && System.Math.Abs(p.y) <= 0.5f + 1e-4f && System.Math.Abs(p.z) < 1e-4f);
             }
 
             var thing = new GameObject("thing").transform;
