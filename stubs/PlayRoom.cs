@@ -127,7 +127,8 @@ namespace WKMapLoader
             Console.WriteLine("  materials: " + string.Join(", ", mats.Select(m => m == null ? "none"
                 : m.name + " " + m.color + (m.emission.HasValue ? " glowing " + m.emission : ""))));
             Console.WriteLine("  components: " + Components(go));
-            foreach (Transform c in t) Console.WriteLine("  child " + c.name + ": " + Components(c.gameObject));
+            foreach (Transform c in t)
+                Console.WriteLine("  child " + c.name + ": " + Components(c.gameObject) + string.Concat(c.Cast<Transform>().Select(g => " / " + g.name)));
         }
 
         static string Components(GameObject go)
