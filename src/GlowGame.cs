@@ -72,17 +72,10 @@ namespace BelneDex
             foreach (var b in MapBarrier.All) b.Set(!IsOpen(b.lane));
         }
 
-        // One item per settings row; the change action runs on left/right.
-        private class Item
+        private static List<ShootGame.Item> Items()
         {
-            public string label, value;
-            public Action<int> change;
-        }
-
-        private static List<Item> Items()
-        {
-            var list = new List<Item> { null };     // row 0 = the title
-            list.Add(new Item
+            var list = new List<ShootGame.Item> { null };     // row 0 = the title
+            list.Add(new ShootGame.Item
             {
                 label = "Wall",
                 value = WallNames[wall],
@@ -92,7 +85,7 @@ namespace BelneDex
                     foreach (var l in MapLane.All.ToList()) PlaceLane(l);
                 },
             });
-            list.Add(new Item
+            list.Add(new ShootGame.Item
             {
                 label = "Lamp time",
                 value = lampTime + " s",
@@ -101,20 +94,20 @@ namespace BelneDex
             for (int i = 0; i < PowerUps.Names.Length; i++)
             {
                 int k = i;     // capture for the closure
-                list.Add(new Item
+                list.Add(new ShootGame.Item
                 {
                     label = PowerUps.Names[i],
                     value = PowerUps.Enabled[i] ? "ON" : "OFF",
                     change = d => PowerUps.Enabled[k] = !PowerUps.Enabled[k],
                 });
             }
-            list.Add(new Item
+            list.Add(new ShootGame.Item
             {
                 label = "Gifts at once",
                 value = PowerUps.MaxAtOnce.ToString(),
                 change = d => PowerUps.MaxAtOnce = Mathf.Clamp(PowerUps.MaxAtOnce + d, 1, 5),
             });
-            list.Add(new Item
+            list.Add(new ShootGame.Item
             {
                 label = "Gift every",
                 value = PowerUps.SpawnEvery + " s",

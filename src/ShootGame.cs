@@ -77,7 +77,7 @@ namespace BelneDex
         private static string WavesText => Infinite ? "Infinite" : Waves.ToString();
 
         // One item per settings row; the change action runs on left/right.
-        private class Item
+        internal class Item
         {
             public string label, value;
             public Action<int> change;
