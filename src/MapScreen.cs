@@ -131,8 +131,8 @@ namespace BelneDex
             mesh.normals = Enumerable.Repeat(Vector3.forward, 4).Concat(Enumerable.Repeat(Vector3.back, 4)).ToArray();
             mesh.uv = new[] { Vector2.zero, Vector2.right, Vector2.one, Vector2.up,   // front
                               Vector2.zero, Vector2.right, Vector2.one, Vector2.up }; // back
-            mesh.triangles = new[] { 0, 2, 1, 0, 3, 2,           // front
-                                     4, 5, 6, 4, 6, 7 };         // back, the other way
+            mesh.triangles = new[] { 0, 1, 2, 0, 2, 3,           // front
+                                     4, 6, 5, 4, 7, 6 };         // back, the other way
             mesh.RecalculateBounds();
 
             var go = new GameObject("screen_panel");

@@ -49,9 +49,10 @@ namespace BelneDex
                 case "green":  c = new Color(0.12f, 0.75f, 0.20f); return true;
                 case "yellow": c = new Color(0.95f, 0.80f, 0.10f); return true;
             }
-            // Names that are not built in go through HTML parsing, and a leading '#' is optional.
-            // Anything that fails to parse returns false.
-            return ColorUtility.TryParseHtmlString("#" + s.TrimStart('#'), out c);
+            // Names that are not built in go through HTML parsing, as a colour name or as hex with
+            // an optional leading '#'. Anything that fails to parse returns false.
+            return ColorUtility.TryParseHtmlString(s, out c)
+                || ColorUtility.TryParseHtmlString("#" + s.TrimStart('#'), out c);
         }
     }
 

@@ -515,6 +515,6 @@ namespace BelneDex
         /// <summary>
         /// For example, 75.3 s gives "1:15.3".
         /// </summary>
-        internal static string Clock(float t) { return $"{(int)(t / 60f)}:{(t % 60f):00.0}"; }
+        internal static string Clock(float t) { t = Mathf.RoundToInt(t * 10f) / 10f; return $"{(int)(t / 60f)}:{(t % 60f):00.0}"; }
     }
 }
