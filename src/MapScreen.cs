@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using TMPro;
 using WKMapLoader;
-using Transform = UnityEngine.Transform;
 using Object = UnityEngine.Object;
 
 namespace BelneDex

@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using BepInEx;
-using BelneDex;
 using TMPro;
 using UnityEngine;
-using GameObject = UnityEngine.GameObject;
 using Random = UnityEngine.Random;
 using WKMapLoader;
-using Debug = UnityEngine.Debug;
 
 namespace BelneDex
 {
@@ -56,10 +53,6 @@ namespace BelneDex
         }
     }
 
-}
-
-namespace BelneDex
-{
     [BepInPlugin("rentenex.belnedex", "Ixtelor's MiniGames", "1.0.0")]
     [BepInDependency("rentenex.wkmaploader", "1.1.0")]
     public class PlayRoomPlugin : BaseUnityPlugin
