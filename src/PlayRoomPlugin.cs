@@ -393,37 +393,37 @@ namespace BelneDex
     // positions from inside it.
     public class MapRangeRoom : MonoBehaviour
     {
-        internal static readonly System.Collections.Generic.List<MapRangeRoom> All = new System.Collections.Generic.List<MapRangeRoom>();
-        public UnityEngine.Vector3 size;   // local-space size, for containment
+        internal static readonly List<MapRangeRoom> All = new List<MapRangeRoom>();
+        public Vector3 size;   // local-space size, for containment
         void OnEnable() { All.Add(this); }
         void OnDisable() { All.Remove(this); }
 
         // A random point at least a metre and a half from every wall, in the
         // room's own (possibly rotated) box.
-        internal UnityEngine.Vector3 RandomPoint(System.Random rng)
+        internal Vector3 RandomPoint(System.Random rng)
         {
             float R(float a, float b) => a + (float)rng.NextDouble() * (b - a);
             // Each half-extent is the half-size less the 1.5 m margin, floored at zero. A room 10
             // wide gives 3.5, so x falls in [-3.5, 3.5]; a room 2 wide gives 0, so every point
             // lands on that axis's centre.
-            UnityEngine.Vector3 h = UnityEngine.Vector3.Max(size / 2f - UnityEngine.Vector3.one * 1.5f, UnityEngine.Vector3.zero);
-            return transform.TransformPoint(new UnityEngine.Vector3(R(-h.x, h.x), R(-h.y, h.y), R(-h.z, h.z)));
+            Vector3 h = Vector3.Max(size / 2f - Vector3.one * 1.5f, Vector3.zero);
+            return transform.TransformPoint(new Vector3(R(-h.x, h.x), R(-h.y, h.y), R(-h.z, h.z)));
         }
 
         // Push the transform back in when it reaches a wall, the floor or the ceiling.
-        internal bool Contain(UnityEngine.Transform t)
+        internal bool Contain(Transform t)
         {
             // The test runs in the room's local space, so rotation and position are handled by the
             // transform. Scale also applies, so size is measured in local units.
-            UnityEngine.Vector3 local = transform.InverseTransformPoint(t.position);
+            Vector3 local = transform.InverseTransformPoint(t.position);
             // The clamp keeps the point half a metre inside each face. A room 10 tall holds y in
             // [-4.5, 4.5]. If a size is under 1, half goes negative and Clamp returns the bound it
             // is given.
-            UnityEngine.Vector3 half = size / 2f - UnityEngine.Vector3.one * 0.5f;
-            UnityEngine.Vector3 clamped = new UnityEngine.Vector3(
-                UnityEngine.Mathf.Clamp(local.x, -half.x, half.x),
-                UnityEngine.Mathf.Clamp(local.y, -half.y, half.y),
-                UnityEngine.Mathf.Clamp(local.z, -half.z, half.z));
+            Vector3 half = size / 2f - Vector3.one * 0.5f;
+            Vector3 clamped = new Vector3(
+                Mathf.Clamp(local.x, -half.x, half.x),
+                Mathf.Clamp(local.y, -half.y, half.y),
+                Mathf.Clamp(local.z, -half.z, half.z));
             // Nothing moves when the point is already inside, so the caller can tell from the
             // result whether a push happened.
             if (clamped == local) return false;
