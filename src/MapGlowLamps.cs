@@ -119,7 +119,7 @@ namespace BelneDex
             ENT_Player p = ENT_Player.playerObject;
             // ORs the piece's layer into the player's parent mask. If no player exists yet, the
             // piece is tagged but the mask is left alone.
-            if (p != null) p.parentMask = (LayerMask)((int)p.parentMask | (1 << gameObject.layer));
+            if (p != null) p.parentMask = p.parentMask | (1 << gameObject.layer);
         }
 
         internal void Place(float dx, bool show)

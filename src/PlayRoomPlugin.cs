@@ -127,7 +127,7 @@ namespace BelneDex
             MapApi.Tick += ShootGame.Tick;
             MapApi.MapReset += ScoreTitle.Reset;
             MapApi.Tick += ScoreTitle.Tick;
-            Logger.LogInfo($"Ixtelor's Play Room: glow wall ready.");
+            Logger.LogInfo("Ixtelor's Play Room: glow wall ready.");
         }
     }
 

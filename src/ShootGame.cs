@@ -107,12 +107,11 @@ namespace BelneDex
             {
                 foreach (var k in Kinds)
                 {
-                    var kk = k;     // capture for the closure
                     list.Add(new Item
                     {
                         label = $"{k.name} ({k.points})" + (k.flier ? "" : " ground"),
                         value = k.on ? "ON" : "OFF",
-                        change = d => kk.on = !kk.on,
+                        change = d => k.on = !k.on,
                     });
                 }
             }
